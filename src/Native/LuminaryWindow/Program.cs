@@ -28,7 +28,7 @@ internal sealed class MainForm : Form
     {
         try
         {
-            var path = Environment.ProcessPath;
+            var path = Application.ExecutablePath;
             if (!string.IsNullOrEmpty(path))
             {
                 var icon = Icon.ExtractAssociatedIcon(path);
@@ -105,7 +105,7 @@ internal static class Program
 
             if (args[i].StartsWith("--url=", StringComparison.OrdinalIgnoreCase))
             {
-                url = args[i]["--url=".Length..];
+                url = args[i].Substring("--url=".Length);
                 explicitUrl = true;
                 break;
             }
@@ -121,7 +121,6 @@ internal static class Program
             return;
         }
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new MainForm(url));
@@ -129,7 +128,7 @@ internal static class Program
 
     private static bool StartBundleLauncher()
     {
-        var baseDir = Path.GetDirectoryName(Environment.ProcessPath)
+        var baseDir = Path.GetDirectoryName(Application.ExecutablePath)
             ?? AppContext.BaseDirectory;
 
         var windowsExe = Path.Combine(baseDir, "Luminary.exe");
@@ -151,11 +150,9 @@ internal static class Program
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
-                    ArgumentList =
-                    {
-                        "-NoProfile", "-ExecutionPolicy", "Bypass", "-WindowStyle", "Hidden",
-                        "-File", ps1,
-                    },
+                    Arguments =
+                        "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden " +
+                        $"-File \"{ps1}\"",
                 });
                 return true;
             }
